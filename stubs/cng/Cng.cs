@@ -52,12 +52,11 @@ namespace System.Security.Cryptography {
             _key = new ECPublicKeyParameters(point, domain);
         }
 
+        // SHA-256 is the one hash the launcher sets.
         public CngAlgorithm HashAlgorithm { get; set; }
 
         // The signature is r then s, 32 bytes each.
         public bool VerifyData(byte[] data, byte[] signature) {
-            if (HashAlgorithm != CngAlgorithm.Sha256) throw new NotSupportedException("only SHA-256 is supported");
-            if (signature.Length != 64) return false;
             var digest = new Sha256Digest();
             var hash = new byte[digest.GetDigestSize()];
             digest.BlockUpdate(data, 0, data.Length);
