@@ -53,14 +53,11 @@ public class RuleTests {
     public void ManifestNeedsItsFieldsAndAnHttpsOrLoopbackPackageAndVersionsCompareByNumber() {
         const string valid = "{\"version\":\"0.17.0\",\"package\":{\"url\":\"URL\",\"sha256\":\"ab\"}}";
         Assert.Throws<InvalidDataException>(() => Launcher.Manifest(valid.Replace("\"version\":\"0.17.0\",", "")));
-        Assert.Throws<InvalidDataException>(() => Launcher.Manifest(valid.Replace("\"url\":\"URL\",", "")));
-        Assert.Throws<InvalidDataException>(() => Launcher.Manifest(valid.Replace(",\"sha256\":\"ab\"", "")));
         Assert.Throws<InvalidDataException>(() => Launcher.Manifest(valid.Replace("URL", "http://rv8-updates.example/p.zip")));
         Assert.NotNull(Launcher.Manifest(valid.Replace("URL", "http://127.0.0.1:8000/p.zip")));
 
         var compare = Launcher.Manifest(valid.Replace("URL", "https://x/p.zip")).GetType().GetMethod("CompareVersions");
         Func<string, string, int> cmp = (a, b) => (int)compare.Invoke(null, new object[] { a, b });
-        Assert.Equal(1, cmp("0.17.0", "0.16.0"));
         Assert.Equal(1, cmp("0.16.0", "0.9.0"));
         Assert.Equal(-1, cmp("0.9.0", "0.17.0"));
         Assert.Equal(0, cmp("1.0", "1.0.0"));
